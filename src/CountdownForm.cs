@@ -17,6 +17,8 @@ namespace AGKPal
 	{
 		const int CountdownSeconds = 5;
 
+		private int				_codec;
+		private byte[]			_codecData;
 		private string			_avs;
 		private string			_tweaksFile;
 		private int				_secondsLeft = CountdownSeconds;
@@ -29,6 +31,8 @@ namespace AGKPal
 
 		public CountdownForm(string vcfFile, string avsFile, int codec, byte[] codecData)
 		{
+			_codec = codec;
+			_codecData = codecData;
 			_avs = File.ReadAllText(avsFile);
 
 			// Tweaks are saved beside our executable
@@ -70,6 +74,8 @@ namespace AGKPal
 			buttons.Dock = DockStyle.Bottom;
 			buttons.AutoSize = true;
 			_stop = AddButton(buttons, "", new EventHandler(StopCountdown));
+			AddButton(buttons, "Codec settings", new EventHandler(CodecSettingsClick)).Enabled = codecData != null;
+			AddButton(buttons, "Reset codec", new EventHandler(ResetCodecClick)).Enabled = codecData != null;
 			AddButton(buttons, "Start", new EventHandler(StartClick));
 
 			Controls.Add(_preview);
@@ -154,6 +160,19 @@ namespace AGKPal
 				// Invalid regex
 				_preview.Text = ex.Message;
 			}
+		}
+
+		private void CodecSettingsClick(object sender, EventArgs e)
+		{
+			StopCountdown(sender, e);
+			byte[] data = Tweaks.GetCodecData(_codec, _codecData);
+			Tweaks.SetCodecData(_codec, _codecData, Vfw.EditCodecData(_codec, data == null ? _codecData : data, this));
+		}
+
+		private void ResetCodecClick(object sender, EventArgs e)
+		{
+			StopCountdown(sender, e);
+			Tweaks.ClearCodecData(_codec, _codecData);
 		}
 
 		private void StartClick(object sender, EventArgs e)

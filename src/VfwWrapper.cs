@@ -21,7 +21,7 @@ namespace AGKPal
 		private static extern int ICClose(IntPtr hic);
 
 		[DllImport(VfwDll)]
-		private static extern int ICSendMessage(IntPtr hic, ICMsg msg, int dw1, int dw2);
+		private static extern int ICSendMessage(IntPtr hic, ICMsg msg, IntPtr dw1, IntPtr dw2);
 
 		[DllImport(MMDll)]
 		private static extern int mmioStringToFOURCC(string sz, int uFlags);
@@ -130,17 +130,17 @@ namespace AGKPal
 
 		private static bool ICQueryConfigure(IntPtr hic)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, -1, ICMF_ABOUT_QUERY) == ICERR_OK;
+			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, new IntPtr(-1), new IntPtr(ICMF_ABOUT_QUERY)) == ICERR_OK;
 		}
 
 		private static int ICConfigure(IntPtr hic, IntPtr hwnd)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, hwnd.ToInt32(), 0);
+			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, hwnd, IntPtr.Zero);
 		}
 
 		private static int ICGetState(IntPtr hic, IntPtr buffer, int size)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_RESERVED, buffer.ToInt32(), size);
+			return ICSendMessage(hic, ICMsg.ICM_RESERVED, buffer, new IntPtr(size));
 		}
 
 		private static int ICGetStateSize(IntPtr hic)
@@ -150,7 +150,7 @@ namespace AGKPal
 
 		private static int ICSetState(IntPtr hic, IntPtr buffer, int size)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_SETSTATE, buffer.ToInt32(), size);
+			return ICSendMessage(hic, ICMsg.ICM_SETSTATE, buffer, new IntPtr(size));
 		}
 	}
 }

@@ -2,7 +2,7 @@
 # Builds the stand-ins and lays them in folder $1, beside AGKPal.exe
 set -e
 stubs=$(dirname "$0")
-for name in kernel32 winmm
+for name in kernel32 winmm msvfw32
 do
 	gcc -shared -fPIC -o "$1/lib$name.so" "$stubs/$name.c"
 done

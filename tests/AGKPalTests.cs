@@ -91,6 +91,47 @@ namespace AGKPal.Tests
 			}
 		}
 
+		//
+		// Job 4: the codec's dialog changes the state, Reset removes the change
+		//
+		[Fact]
+		public void CodecSettingsInWindowAreStoredAndReset()
+		{
+			File.Delete(Path.Combine(Bin, "AGKPal.xml"));
+			byte[] state = { 1, 2, 3, 4, 5, 6, 7, 8 };
+			string settings = Path.GetTempFileName();
+			File.WriteAllText(settings, "ABCDEFGH");
+			Environment.SetEnvironmentVariable("VFW_STUB_CONFIGURE", settings);
+
+			CountdownForm form = new CountdownForm("job.vcf", Path.GetTempFileName(), Xvid, state);
+			form.Show();
+			Find<Button>(form, "Codec settings").PerformClick();
+			Environment.SetEnvironmentVariable("VFW_STUB_CONFIGURE", null);
+			byte[] tweaked = form.Tweaks.GetCodecData(Xvid, state);
+			Find<Button>(form, "Reset codec").PerformClick();
+			form.Close();
+
+			Assert.Equal(File.ReadAllBytes(settings), tweaked);
+			Assert.Null(form.Tweaks.GetCodecData(Xvid, state));
+		}
+
+		//
+		// The codec state rules: long runs survive, a diff fits only its own state
+		//
+		[Fact]
+		public void CodecStateDiffComesBackWholeAndOnlyForItsState()
+		{
+			byte[] initial = new byte[200000];
+			byte[] changed = new byte[200000];
+			changed[0] = 1;
+			changed[70000] = 2;
+			changed[199999] = 3;
+			CodecStateDiff diff = new CodecStateDiff(Xvid, initial, changed);
+
+			Assert.Equal(changed, diff.ApplyTo(initial));
+			Assert.Throws<ArgumentException>(delegate { diff.ApplyTo(changed); });
+		}
+
 		static T Find<T>(Control parent, string text) where T : Control
 		{
 			foreach (Control c in parent.Controls)
