@@ -222,7 +222,7 @@ namespace AGKPal
 					}
 					else
 					{
-						skip = rplc.IndexOf('$');
+						skip = rplc.IndexOfAny(new char[] { '$', '\\' });
 						if (skip == -1)
 						{
 							skip = rplc.Length;

@@ -132,6 +132,33 @@ namespace AGKPal.Tests
 			Assert.Throws<ArgumentException>(delegate { diff.ApplyTo(changed); });
 		}
 
+		//
+		// Replacement text rules, with search (b) on abc
+		//
+		[Fact]
+		public void ReplacementTextTokensAndEscapes()
+		{
+			string[,] cases = {
+				{ "$0$1$9", "abbc" },
+				{ "$$", "a$c" },
+				{ "a\\tb", "aa\tbc" },
+				{ "[$1]\\n", "a[b]\nc" },
+				{ "b\\$1", "ab$1c" },
+				{ "$0\\r", "ab\rc" },
+				{ "$name(a,b)", "a***UNKNOWN***c" },
+			};
+			for (int i = 0; i < cases.GetLength(0); i++)
+			{
+				Assert.Equal(cases[i, 1], Replace(cases[i, 0]));
+			}
+			Assert.Contains("***ERROR***", Replace("$name"));
+		}
+
+		static string Replace(string replacement)
+		{
+			return AvsPattern.Apply("abc", new AvsPattern[] { new AvsPattern("(b)", replacement) });
+		}
+
 		static T Find<T>(Control parent, string text) where T : Control
 		{
 			foreach (Control c in parent.Controls)
