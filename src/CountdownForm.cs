@@ -124,12 +124,6 @@ namespace AGKPal
 			_stop.Enabled = false;
 		}
 
-		protected override void OnFormClosed(FormClosedEventArgs e)
-		{
-			_timer.Stop();
-			base.OnFormClosed(e);
-		}
-
 
 		//--------------------------------------------------
 		// Tweaks
