@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using AGKPal;
 using Xunit;
 
 namespace AGKPal.Tests
