@@ -130,7 +130,7 @@ namespace AGKPal
 
 		private static bool ICQueryConfigure(IntPtr hic)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, new IntPtr(-1), new IntPtr(ICMF_ABOUT_QUERY)) == ICERR_OK;
+			return ICSendMessage(hic, ICMsg.ICM_CONFIGURE, new IntPtr(-1), new IntPtr(ICMF_CONFIGURE_QUERY)) == ICERR_OK;
 		}
 
 		private static int ICConfigure(IntPtr hic, IntPtr hwnd)
@@ -140,7 +140,7 @@ namespace AGKPal
 
 		private static int ICGetState(IntPtr hic, IntPtr buffer, int size)
 		{
-			return ICSendMessage(hic, ICMsg.ICM_RESERVED, buffer, new IntPtr(size));
+			return ICSendMessage(hic, ICMsg.ICM_GETSTATE, buffer, new IntPtr(size));
 		}
 
 		private static int ICGetStateSize(IntPtr hic)
