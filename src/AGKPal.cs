@@ -59,8 +59,6 @@ namespace AGKPal
 				return null;
 			}
 
-			string hash = CodecStateDiff.CalculateHash(initialData);
-
 			CodecStateDiff diff = CodecStateDiffs.Find(
 				delegate(CodecStateDiff i) { return i.CanApplyTo(codec, initialData); }
 			);
@@ -168,7 +166,7 @@ namespace AGKPal
 					}
 					else if (rplc[1] >= '0' && rplc[1] <= '9')
 					{
-						sb.Append(m.Groups[(int)(rplc[1]-'0')]);
+						sb.Append(m.Groups[rplc[1]-'0']);
 					}
 					else
 					{
