@@ -68,7 +68,9 @@ namespace AGKPal
 			_preview.ReadOnly = true;
 			_preview.WordWrap = false;
 			_preview.ScrollBars = ScrollBars.Both;
-			UpdatePreview();
+
+			// On Load, as binding the grid empties its rows for a moment
+			Load += delegate { UpdatePreview(); };
 
 			FlowLayoutPanel buttons = new FlowLayoutPanel();
 			buttons.Dock = DockStyle.Bottom;

@@ -59,13 +59,15 @@ namespace AGKPal.Tests
 		}
 
 		//
-		// Job 3: a pattern entered in the window is previewed and saved
+		// AviSynth tweaks: the saved pattern is previewed, an edited one is previewed and saved
 		//
 		[Fact]
-		public void PatternEnteredInWindowIsPreviewedAndSaved()
+		public void PatternEditedInWindowIsPreviewedAndSaved()
 		{
 			string xml = Path.Combine(Bin, "AGKPal.xml");
-			File.Delete(xml);
+			Tweaks saved = new Tweaks();
+			saved.AvsPatterns = new AvsPattern[] { new AvsPattern("640", "720") };
+			Save(saved, xml);
 			string avs = Path.GetTempFileName();
 			File.WriteAllText(avs, "LanczosResize(640,272)\n");
 
@@ -73,7 +75,7 @@ namespace AGKPal.Tests
 			form.Show();
 			DataGridView grid = Find<DataGridView>(form, null);
 			TextBox preview = Find<TextBox>(form, null);
-			grid.Rows.Add();
+			Assert.Equal("LanczosResize(720,272)\n", preview.Text);
 			grid.Rows[0].Cells[0].Value = "Lanczos(";
 			Assert.DoesNotContain("Resize", preview.Text);
 			grid.Rows[0].Cells[0].Value = "Lanczos";
