@@ -16,7 +16,7 @@ namespace AGKPal.Tests
 		static readonly string Bin = Path.GetDirectoryName(typeof(Tweaks).Assembly.Location);
 
 		//
-		// Job 1 with the countdown and the apply step, run as AutoGK runs it
+		// Wrapping VirtualDubMod, with the countdown and the apply step, run as AutoGK runs it
 		//
 		[Fact]
 		public void WrapsVirtualDubModWithSavedTweaks()
@@ -93,7 +93,7 @@ namespace AGKPal.Tests
 		}
 
 		//
-		// Job 4: the codec's dialog changes the state, Reset removes the change
+		// Codec tweaks: the codec's dialog changes the state, Reset removes the change
 		//
 		[Fact]
 		public void CodecSettingsInWindowAreStoredAndReset()
