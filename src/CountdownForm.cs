@@ -69,7 +69,7 @@ namespace AGKPal
 			_preview.WordWrap = false;
 			_preview.ScrollBars = ScrollBars.Both;
 
-			// On Load, as binding the grid empties its rows for a moment
+			// Filled on Load: binding the grid empties its rows for a moment
 			Load += delegate { UpdatePreview(); };
 
 			FlowLayoutPanel buttons = new FlowLayoutPanel();
